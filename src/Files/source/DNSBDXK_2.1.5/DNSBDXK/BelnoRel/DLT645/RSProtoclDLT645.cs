@@ -2,6 +2,8 @@ using System;
 using BelnoRel.Serial;
 
 namespace BelnoRel.DLT645 {
+    public delegate void RSDLT645_ReceiveHandler(object sender, RSFrame645 frame);
+
     public class RSCommDLT645 : System.ComponentModel.Component {
         private const int BUFFER_SIZE = 1024;
         private int m_rxLen;

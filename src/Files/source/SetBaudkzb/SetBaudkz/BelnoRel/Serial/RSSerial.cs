@@ -26,7 +26,7 @@ namespace BelnoRel.Serial {
         private bool m_handle;
 
         [Browsable(true)]
-        [TypeConverter(typeof(RSStringConverter))]
+        [TypeConverter(typeof(RSPortNameList))]
         [DefaultValue("COM1")]
         [MonitoringDescription("PortName")]
         public new string PortName { get { return base.PortName; } set { base.PortName = value; } }
