@@ -2,8 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using BelnoRel.DLT645;
 using BelnoRel.Serial;
 using Xunit;
@@ -97,6 +99,28 @@ namespace BelnoRel.Tests {
             byte[] buffer = new byte[8];
             Assert.Equal(4, m_comm.Serial.WaitForData(buffer, 2, 4, 2000));
             Assert.Equal(new byte[] { 0, 0, 0xFE, 0xFE, 0xFE, 0xFE, 0, 0 }, buffer);
+        }
+
+        [Fact]
+        public void ShowConfigShowsThePortInAGrid() {
+            PropertyGrid grid = null;
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            timer.Interval = 300;
+            timer.Tick += (sender, e) => {
+                timer.Stop();
+                Form form = Application.OpenForms[0];
+                grid = form.Controls.OfType<PropertyGrid>().Single();
+                Application.DoEvents(); // 先让表格画出: Mono画出时读取各属性
+                form.Close();
+            };
+            Exception painting = null;
+            ThreadExceptionEventHandler failed = (sender, e) => painting = e.Exception;
+            Application.ThreadException += failed;
+            timer.Start();
+            m_comm.Serial.ShowConfig();
+            Application.ThreadException -= failed;
+            Assert.Same(m_comm.Serial, grid.SelectedObject);
+            Assert.Null(painting);
         }
     }
 }

@@ -31,6 +31,14 @@ namespace BelnoRel.Serial {
         [MonitoringDescription("PortName")]
         public new string PortName { get { return base.PortName; } set { base.PortName = value; } }
 
+        // Mono未实现这三个属性的读取 属性表显示时会出错 故隐藏
+        [Browsable(false)]
+        public new bool DiscardNull { get { return base.DiscardNull; } set { base.DiscardNull = value; } }
+        [Browsable(false)]
+        public new byte ParityReplace { get { return base.ParityReplace; } set { base.ParityReplace = value; } }
+        [Browsable(false)]
+        public new int ReceivedBytesThreshold { get { return base.ReceivedBytesThreshold; } set { base.ReceivedBytesThreshold = value; } }
+
         /// <summary>
         /// 确定是否在正在靠等待的操作中阻塞消息循环
         /// </summary>
@@ -137,6 +145,13 @@ namespace BelnoRel.Serial {
         }
 
         public void ShowConfig() {
+            using (Form form = new Form()) {
+                PropertyGrid grid = new PropertyGrid();
+                grid.Dock = DockStyle.Fill;
+                grid.SelectedObject = this;
+                form.Controls.Add(grid);
+                form.ShowDialog();
+            }
         }
 
         public String Info() {
