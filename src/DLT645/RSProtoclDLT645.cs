@@ -63,7 +63,7 @@ namespace BelnoRel.DLT645 {
         }
 
         private int wait645() {
-            int dwTm = 0, len = 0, iStart = -1;
+            int len = 0, iStart = -1;
             if ((iStart = has645()) >= 0) return iStart;
 
             int tick = Environment.TickCount;
